@@ -1,0 +1,6 @@
+namespace CrossPlatformService.Auto;
+
+public static class CrossPlatformElevation
+{
+    public static bool IsElevated() => Environment.IsPrivilegedProcess;
+}
