@@ -158,13 +158,14 @@ internal static class Program
             {
                 appName = appName.Replace(invalidChar, '_');
             }
-            Mutex mut = new Mutex(false, appName);
+            Mutex mut = mutex = new Mutex(false, appName);
 
             // A zero timeout never blocks; false means another process holds the mutex.
             if (!mut.WaitOne(0, true))
             {
                 AnsiConsole.MarkupLine("[red]This token is used in another jalvolor application![/]");
                 Console.ReadKey();
+                return 1;
             }
             else
             {
@@ -174,6 +175,7 @@ internal static class Program
                     ApplicationSettings.Default.AuthToken = null;
                     SaveToken();
                     Console.ReadKey();
+                    return 1;
                 }
                 else
                 {
@@ -186,7 +188,11 @@ internal static class Program
                 }
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            AnsiConsole.MarkupLineInterpolated($"[red]{ex.Message}[/]");
+            return 1;
+        }
         // This adds a second Ctrl+C handler; the first one still runs.
         Console.CancelKeyPress += (s, e) =>
         {
@@ -226,7 +232,7 @@ internal static class Program
         catch
         {
             ApplicationSettings.Default.AuthToken = null;
-            ApplicationSettings.Default.AuthToken = AnsiConsole.Prompt(new TextPrompt<string>("Please Enter AuthToken").PromptStyle("red"));
+            authtoken = ApplicationSettings.Default.AuthToken = AnsiConsole.Prompt(new TextPrompt<string>("Please Enter AuthToken").PromptStyle("red"));
         }
         return authtoken;
     }
@@ -243,4 +249,6 @@ internal static class Program
         catch { }
     }
     private static ManualResetEvent quitEvent = new ManualResetEvent(false);
+    // Held here so the mutex is not collected, and so released, while the client runs.
+    private static Mutex? mutex;
 }

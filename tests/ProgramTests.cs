@@ -11,9 +11,9 @@ public class ProgramTests
 {
     private const string Token = "TESTTOKEN123456789012345678901234";
 
-    private static Process Start(string args, string server = "127.0.0.1:1", string? path = null)
+    private static Process Start(string args, string server = "127.0.0.1:1", string? path = null, string program = "dotnet")
     {
-        var info = new ProcessStartInfo("dotnet", "Jalvolor.dll " + args)
+        var info = new ProcessStartInfo(program, program == "dotnet" ? "Jalvolor.dll " + args : args)
         {
             WorkingDirectory = AppContext.BaseDirectory,
             RedirectStandardInput = true,
@@ -75,6 +75,22 @@ public class ProgramTests
             server.Stop();
             local.Stop();
         }
+    }
+
+    [Fact]
+    public void SecondClientWithTokenInUseExitsAfterKeyPress()
+    {
+        // One terminal session for both, as the mutex is per session and the key is read from a terminal.
+        string client = "dotnet Jalvolor.dll --authtoken " + Token;
+        using Process process = Start($"-qc \"{client} & sleep 4; {client}; echo exit=$?; kill $!\" /dev/null", program: "script");
+        while (process.StandardOutput.ReadLine() is string line && !line.Contains("another jalvolor")) { }
+        process.StandardInput.Write('x');
+        process.StandardInput.Flush();
+        bool exited = process.WaitForExit(20000);
+        if (!exited)
+            process.Kill(true);
+        Assert.True(exited);
+        Assert.Contains("exit=1", process.StandardOutput.ReadToEnd());
     }
 
     [Fact]
