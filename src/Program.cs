@@ -44,7 +44,6 @@ internal static class Program
                 // instead of skipping it.
                 i -= 1;
                 argsDict[currentKey] = currentValue.Trim();
-                currentValue = null;
             }
         }
         if (argsDict.TryGetValue("--version", out _))
@@ -103,7 +102,7 @@ internal static class Program
         {
             // If the service helper handles the arguments it returns true and Main ends; its
             // exceptions are swallowed so the interactive client still starts.
-            if ((await AutoServiceHelper.Service(argsDict, argsList, authtoken)))
+            if (await AutoServiceHelper.Service(argsDict, argsList, authtoken))
                 return 0;
         }
         catch { }
@@ -111,7 +110,7 @@ internal static class Program
         if (argsDict.TryGetValue("--iamservice", out _))
         {
             // The first 9 token characters give services for different tokens different names.
-            int runServiceCode = await AutoServiceRunner.RunAsync(
+            return await AutoServiceRunner.RunAsync(
                 serviceName: "Jalvolor_" + authtoken.Substring(0, 9),
                 displayName: "Jalvolor Service",
                 configure: (hostBuilder) =>
@@ -124,7 +123,6 @@ internal static class Program
                 },
                 CancellationToken.None
             );
-            return runServiceCode;
         }
 
         var cts = new CancellationTokenSource();
@@ -147,21 +145,19 @@ internal static class Program
             SaveToken();
         }
 
-        JalvolorClient client = new JalvolorClient();
         try
         {
             string appName = authtoken;
             // The token names a system mutex so only one client per token runs at a time; invalid
             // path characters become '_' first.
-            char[] invalidChars = Path.GetInvalidPathChars();
-            foreach (char invalidChar in invalidChars)
+            foreach (char invalidChar in Path.GetInvalidPathChars())
             {
                 appName = appName.Replace(invalidChar, '_');
             }
-            Mutex mut = mutex = new Mutex(false, appName);
+            mutex = new Mutex(false, appName);
 
             // A zero timeout never blocks; false means another process holds the mutex.
-            if (!mut.WaitOne(0, true))
+            if (!mutex.WaitOne(0, true))
             {
                 AnsiConsole.MarkupLine("[red]This token is used in another jalvolor application![/]");
                 Console.ReadKey();
@@ -179,11 +175,10 @@ internal static class Program
                 }
                 else
                 {
-                    client.StartJalvolor(authtoken);
+                    new JalvolorClient().StartJalvolor(authtoken);
                     Task.Run(async () =>
                     {
-                        ConsoleWriter writer = new ConsoleWriter(null);
-                        await writer.WriteAsync(cts.Token);
+                        await new ConsoleWriter(null).WriteAsync(cts.Token);
                     }, cts.Token);
                 }
             }
