@@ -147,14 +147,14 @@ internal static class Program
 
         try
         {
-            string appName = authtoken;
+            string mutexName = authtoken;
             // The token names a system mutex so only one client per token runs at a time; invalid
             // path characters become '_' first.
             foreach (char invalidChar in Path.GetInvalidPathChars())
             {
-                appName = appName.Replace(invalidChar, '_');
+                mutexName = mutexName.Replace(invalidChar, '_');
             }
-            mutex = new Mutex(false, appName);
+            mutex = new Mutex(false, mutexName);
 
             // A zero timeout never blocks; false means another process holds the mutex.
             if (!mutex.WaitOne(0, true))
