@@ -80,7 +80,7 @@ internal static class Program
         {
             // A stored token is reused only if it has exactly 33 characters; otherwise the user is
             // prompted.
-            if (!string.IsNullOrEmpty(ApplicationSettings.Default.AuthToken) && ApplicationSettings.Default.AuthToken.Count() == 33)
+            if (!string.IsNullOrEmpty(ApplicationSettings.Default.AuthToken) && ApplicationSettings.Default.AuthToken.Length == 33)
             {
                 authtoken = ApplicationSettings.Default.AuthToken;
             }
@@ -90,7 +90,7 @@ internal static class Program
 
         // Keep prompting until the token has 33 characters, which also leaves enough for
         // Substring(0, 9) below.
-        while (string.IsNullOrWhiteSpace(authtoken) || !(authtoken.Length == 33))
+        while (string.IsNullOrWhiteSpace(authtoken) || authtoken.Length != 33)
         {
             AnsiConsole.MarkupLine("[red]Wrong Token![/] [blue] Go ==> https://jalvolor.example[/]");
             authtoken = AskToken();
@@ -165,7 +165,7 @@ internal static class Program
             }
             else
             {
-                if (string.IsNullOrWhiteSpace(authtoken) || !(authtoken.Length == 33))
+                if (string.IsNullOrWhiteSpace(authtoken) || authtoken.Length != 33)
                 {
                     AnsiConsole.MarkupLine("[red]Wrong Token![/]");
                     ApplicationSettings.Default.AuthToken = null;
